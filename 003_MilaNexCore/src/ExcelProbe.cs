@@ -15,7 +15,7 @@ namespace MilaNex.Core
             public string Error;
         }
 
-        public static bool Installed => Type.GetTypeFromProgID("Excel.Application") != null;
+        public static bool Installed => Com.TypeFromProgID("Excel.Application") != null;
 
         /// <summary>Measures Excel creation and opening <paramref name="path"/>, logging
         /// results with tag "excel". Runs on its own STA thread; everything is released on
@@ -33,7 +33,7 @@ namespace MilaNex.Core
                 try
                 {
                     var w = Stopwatch.StartNew();
-                    app = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
+                    app = Activator.CreateInstance(Com.TypeFromProgID("Excel.Application"));
                     dynamic xl = app;
                     res.StartMs = w.Elapsed.TotalMilliseconds;
                     try

@@ -5,6 +5,8 @@ using System.Linq;
 using System.IO;
 using System.Text;
 namespace MilaNex.Core {
+    /// <summary>How a profile is run by the Task Scheduler: not at all, every N hours, or daily at a time.</summary>
+    public enum ScheduleMode { None, EveryHours, Daily }
     /// <summary>A saved test configuration with its schedule.</summary>
     public class TestProfile {
         public string Name = "";

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace MilaNex.Core
 {
+    /// <summary>Where a step stands; Pending is a step not reached yet.</summary>
+    public enum StepState { Pending, Running, Done, Failed, Skipped, Unavailable }
+
     public class Progress
     {
         public string Step;

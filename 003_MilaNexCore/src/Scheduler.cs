@@ -19,7 +19,7 @@ namespace MilaNex.Core
 
         private static object Folder()
         {
-            dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
+            dynamic scheduler = Activator.CreateInstance(Com.TypeFromProgID("Schedule.Service"));
             scheduler.Connect();
             return scheduler.GetFolder("\\");
         }
@@ -47,14 +47,14 @@ namespace MilaNex.Core
 
         public static void Register(TestProfile p, string exe)
         {
-            // Off means no task, so any existing one is deleted instead.
-            if (p.Schedule == ScheduleMode.Off) { Remove(p.Name); return; }
+            // None means no task, so any existing one is deleted instead.
+            if (p.Schedule == ScheduleMode.None) { Remove(p.Name); return; }
             // User (not SYSTEM): the task runs in your session, under your network and keyring.
             string user = Environment.UserDomainName + "\\" + Environment.UserName;
 
             string trigger;
             var now = DateTime.Now;
-            if (p.Schedule == ScheduleMode.Hours)
+            if (p.Schedule == ScheduleMode.EveryHours)
             {
                 // start at the next whole hour
                 var start = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0).AddHours(1);
@@ -106,7 +106,7 @@ namespace MilaNex.Core
             // is logged on, with no stored password.
             folder.RegisterTask(TaskName(p.Name), xml, TASK_CREATE_OR_UPDATE, null, null, TASK_LOGON_INTERACTIVE_TOKEN, null);
             Log.I("schedule", "task \"" + TaskName(p.Name) + "\" saved: "
-                  + (p.Schedule == ScheduleMode.Hours ? "every " + p.EveryHours + " h" : "daily at " + p.DailyAt));
+                  + (p.Schedule == ScheduleMode.EveryHours ? "every " + p.EveryHours + " h" : "daily at " + p.DailyAt));
         }
 
         public static void Remove(string profile)
