@@ -22,12 +22,11 @@ namespace MilaNex.Tests
         }
 
         /// <summary>One saved profile that measures the test folder, small enough to be quick.</summary>
-        TestProfile Office()
+        void Office()
         {
             var p = new TestProfile { Name = "Office" };
             p.Options = new TestOptions { Target = Target, LargeMB = 2, SmallCount = 10, SmallKB = 10, DocKB = 64, RandomSeconds = 1 };
             ProfileStore.Save(new[] { p });
-            return p;
         }
 
         static void Seed(string profile, string target, params (double DaysAgo, double Download)[] runs)
