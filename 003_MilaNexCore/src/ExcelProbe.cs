@@ -68,7 +68,9 @@ namespace MilaNex.Core
                 }
                 catch (Exception e)
                 {
-                    res.Error = e.Message;
+                    // A timeout or cancellation already set by the caller is kept, since the
+                    // failed COM call is only the result of killing Excel.
+                    res.Error = res.Error ?? e.Message;
                 }
                 finally
                 {

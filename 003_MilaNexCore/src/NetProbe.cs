@@ -168,15 +168,17 @@ namespace MilaNex.Core {
             string out_ = RunHidden("netsh.exe", "wlan show interfaces", 5000);
             if (string.IsNullOrEmpty(out_)) return;
             bool ours = false;
+            string nameKey = null;
             foreach (var raw in out_.Split('\n')) {
                 var line = raw.Trim();
                 int colon = line.IndexOf(':');
                 if (colon < 0) continue;
                 string key = line.Substring(0, colon).Trim(), val = line.Substring(colon + 1).Trim();
                 // netsh prints one block per interface, and the block starting with this adapter's
-                // name switches collection on. It is never switched off, so blocks after it are
-                // read too.
-                if (val == adapterName) ours = true;
+                // name switches collection on. The next block starts with the same key, which ends
+                // it.
+                if (val == adapterName) { ours = true; nameKey = key; }
+                else if (key == nameKey) break;
                 if (!ours) continue;
                 if (key.Equals("SSID", StringComparison.OrdinalIgnoreCase)) r.Context["wifi_ssid"] = val;
                 else if (val.EndsWith("%") && int.TryParse(val.TrimEnd('%').Trim(), out int sig)

@@ -65,8 +65,9 @@ namespace MilaNex.Core
             else
             {
                 TimeSpan at;
-                // An empty or unparseable DailyAt falls back to 08:00.
-                if (!TimeSpan.TryParse(p.DailyAt, CultureInfo.InvariantCulture, out at)) at = new TimeSpan(8, 0, 0);
+                // An empty or unparseable DailyAt falls back to 08:00, as does one that is not a time
+                // of day: TryParse reads a bare "14" as 14 days, and "-1" as minus one day.
+                if (!TimeSpan.TryParse(p.DailyAt, CultureInfo.InvariantCulture, out at) || at < TimeSpan.Zero || at.TotalHours >= 24) at = new TimeSpan(8, 0, 0);
                 // The start may already be past today. The daily trigger then fires next at that
                 // time tomorrow.
                 var start = now.Date + at;
