@@ -56,6 +56,7 @@ namespace MilaNex
         private Card _targetCard;
         private TableLayoutPanel _targetBody;
         private FlowLayoutPanel _profileRow;
+        private ContextMenuStrip _profileMenu;
         private IconButton _btnAddProfile, _btnSaveProfile;
         private ComboBox _cbPath;
         private IconButton _btnBrowse, _btnExcel, _btnMeasure, _btnStop;
@@ -868,9 +869,9 @@ namespace MilaNex
             // Returns null when the text is not a time of day. Callers treat null as "no valid
             // daily time".
             if (!TimeSpan.TryParse(_txtTime.Text.Trim(), CultureInfo.InvariantCulture, out t)) return null;
-            // Reject 24 h or more. TryParse accepts, for example, "1.02:00" (a day plus two
-            // hours), which is not a time of day.
-            if (t.TotalHours >= 24) return null;
+            // Reject 24 h or more, and anything below zero. TryParse accepts, for example,
+            // "1.02:00" (a day plus two hours) and "-1" (minus a day), which are not times of day.
+            if (t.TotalHours >= 24 || t < TimeSpan.Zero) return null;
             // Turn the TimeSpan into a date so it formats as HH:mm. Example: "8:5" parses as 08:05
             // and is returned as "08:05".
             var d = new DateTime(1, 1, 1).Add(t);
@@ -1022,7 +1023,10 @@ namespace MilaNex
         private void ProfileMenu(Chip chip)
         {
             var p = (TestProfile)chip.Tag2;
-            var menu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), Font = Theme.Font, ShowImageMargin = true };
+            // Built on each right-click, so the last one, closed by now, is released with its
+            // item images.
+            if (_profileMenu != null) { foreach (ToolStripItem i in _profileMenu.Items) i.Image?.Dispose(); _profileMenu.Dispose(); }
+            var menu = _profileMenu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), Font = Theme.Font, ShowImageMargin = true };
             menu.Items.Add(Strings.Get("menu_update"), Icons.Bitmap("save", S(16), Theme.Text),
                 (s, e) => { _active = p; SaveActiveProfile(true); foreach (var c in _profileRow.Controls.OfType<Chip>()) c.On = ReferenceEquals(c.Tag2, p); MarkModified(); });
             menu.Items.Add(Strings.Get("menu_rename"), Icons.Bitmap("edit", S(16), Theme.Text),
@@ -1206,6 +1210,7 @@ namespace MilaNex
                     SetStatus(Strings.F("failed", r.Error), "blocking");
                     break;
             }
+            if (MeasureNow) Close();
         }
 
         private Control DetailsButton()

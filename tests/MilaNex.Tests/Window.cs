@@ -73,11 +73,12 @@ namespace MilaNex.Tests
 
         public void Click(string field, bool twice = false) => Click(Get<Control>(field), twice);
 
-        /// <summary>A click on a grid row: the pointer moves over it, then the button goes down.</summary>
-        public static void Row(Grid grid, int row)
+        /// <summary>A click on a grid row: the pointer moves over it, the wheel turns down so many notches, then the button goes down.</summary>
+        public static void Row(Grid grid, int row, int wheel = 0)
         {
             int h = (int)typeof(Grid).GetProperty("RowH", Any).GetValue(grid);
             Raise(grid, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 5, h * (row + 1) + h / 2, 0));
+            if (wheel != 0) Raise(grid, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 5, h * (row + 1) + h / 2, -120 * wheel));
             Raise(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, h * (row + 1) + h / 2, 0));
             Pump();
         }

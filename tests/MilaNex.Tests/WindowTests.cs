@@ -184,6 +184,9 @@ namespace MilaNex.Tests
                 w.Click("_btnSaveProfile");
                 Assert.Equal(Strings.Get("schedx_daily"), w.Notice);
                 Assert.Equal("07:30", ProfileStore.Load().Single().DailyAt);
+                w.Get<TextBox>("_txtTime").Text = "-1";
+                w.Click("_btnSaveProfile");
+                Assert.Equal("07:30", ProfileStore.Load().Single().DailyAt);
 
                 w.Click("_schedNone");
                 w.Click("_btnSaveProfile");
@@ -237,6 +240,10 @@ namespace MilaNex.Tests
                 var stats = w.Get<Grid>("_statsGrid");
                 Window.Row(stats, 0);
                 Assert.Equal("large_read_mbs", w.Get<MetricDef>("_metric").Key);
+                var grid = new Grid { Size = new System.Drawing.Size(100, Theme.S(28) * 4), Head = new[] { "" }, Widths = new[] { 1f } };
+                for (int i = 0; i < 10; i++) grid.Add(new[] { "" });
+                Window.Row(grid, 0, wheel: 1);                  // the click takes the row that the wheel brought under the pointer
+                Assert.Equal(3, grid.Selected);
 
                 w.Click("_viewMeasure");
                 Window.Click(w.Get<System.Collections.Generic.Dictionary<string, MetricTile>>("_tileByKey")["small_read_fps"]);
@@ -305,7 +312,8 @@ namespace MilaNex.Tests
             using (var w = new Window(measure: true))
             {
                 Assert.True(w.Get<bool>("_busy"));
-                Window.Pump(() => !w.Get<bool>("_busy"));
+                Window.Pump(() => w.Form.IsDisposed);
+                Assert.True(w.Form.IsDisposed);                 // closed once its run is done
                 Assert.Equal("Office", ResultStore.Load(DateTime.MinValue).Single().Profile);
             }
         });

@@ -37,6 +37,7 @@ internal class NumberBox : NumericUpDown {
 			c.ForeColor = ForeColor;
 		}
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Restyle; base.Dispose(disposing); }
 	public int IntValue {
 		// The cast truncates any fraction. Values are whole numbers here because no DecimalPlaces
 		// are set.
@@ -53,9 +54,11 @@ internal class Caption : Label {
 		AutoSize = true;
 		Font = Theme.FontSmall;
 		Margin = new Padding(Theme.S(8), Theme.S(10), Theme.S(2), 0);
-		Theme.Changed += delegate { ForeColor = Theme.TextMuted; };
+		Theme.Changed += Restyle;
 		ForeColor = Theme.TextMuted;
 	}
+	void Restyle() { ForeColor = Theme.TextMuted; }
+	protected override void Dispose(bool disposing) { Theme.Changed -= Restyle; base.Dispose(disposing); }
 }
 
 /// <summary>A figure tile with an optional sparkline. Colours -- never a solid fill -- carry the finding.</summary>
@@ -74,6 +77,7 @@ internal class MetricTile : Control {
 		Cursor = Cursors.Hand;
 		Theme.Changed += Invalidate;
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Invalidate; base.Dispose(disposing); }
 	public void Set(double? value, double? usual, List<double> spark) {
 		// A new result always ends live mode. A null spark list becomes empty, so painting can
 		// rely on _spark being non-null.
@@ -203,9 +207,10 @@ internal class StepStrip : Control {
 	}
 	public void Stop() { Running = false; ScanBeam.Unsubscribe(this); Invalidate(); }
 	/// <summary>
-	/// Unsubscribe on dispose as well, so the beam does not keep painting a disposed strip.
+	/// Unsubscribe on dispose as well, so the beam and theme changes do not keep reaching a
+	/// disposed strip.
 	/// </summary>
-	protected override void Dispose(bool disposing) { ScanBeam.Unsubscribe(this); base.Dispose(disposing); }
+	protected override void Dispose(bool disposing) { ScanBeam.Unsubscribe(this); Theme.Changed -= Invalidate; base.Dispose(disposing); }
 
 	protected override void OnPaint(PaintEventArgs e) {
 		Graphics g = e.Graphics;
@@ -271,6 +276,7 @@ internal class TimeChart : Control {
 		SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
 		Theme.Changed += Invalidate;
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Invalidate; base.Dispose(disposing); }
 	public void Set(MetricDef m, List<Tuple<DateTime, double>> pts) { _m = m; _pts = pts ?? new List<Tuple<DateTime, double>>(); _hover = -1; Invalidate(); }
 
 	/// <summary>

@@ -177,6 +177,7 @@ internal class Card : Panel {
 		Meta.ForeColor = Theme.TextMuted;
 		Invalidate();
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Restyle; base.Dispose(disposing); }
 	protected override void OnPaint(PaintEventArgs e) {
 		e.Graphics.Clear(Gfx.ParentBack(this));
 		Gfx.Fill(e.Graphics, new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), Theme.Radius, Theme.Surface, Theme.Border);
@@ -236,6 +237,7 @@ internal class Notice : Panel {
 		_buttons.BackColor = bg;
 		Invalidate(true);
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Restyle; base.Dispose(disposing); }
 	protected override void OnPaint(PaintEventArgs e) {
 		Graphics g = e.Graphics;
 		g.Clear(Gfx.ParentBack(this));
@@ -267,6 +269,7 @@ internal class ThemedCombo : ComboBox {
 		ForeColor = Theme.Text;
 		Invalidate();
 	}
+	protected override void Dispose(bool disposing) { Theme.Changed -= Restyle; base.Dispose(disposing); }
 	protected override void OnDrawItem(DrawItemEventArgs e) {
 		// The closed box comes through here too; only the open list shows the selection wash.
 		bool sel = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;

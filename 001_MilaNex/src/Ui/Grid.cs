@@ -35,6 +35,8 @@ namespace MilaNex.Ui
             Theme.Changed += Invalidate;
         }
 
+        protected override void Dispose(bool disposing) { Theme.Changed -= Invalidate; base.Dispose(disposing); }
+
         public void Clear()
         {
             Rows.Clear(); Tones.Clear(); Tags.Clear(); _scroll = 0; Selected = -1; Invalidate();
@@ -57,6 +59,10 @@ namespace MilaNex.Ui
             // never passed.
             _scroll = Math.Max(0, Math.Min(Math.Max(0, Rows.Count - VisibleRows),
                                            _scroll - Math.Sign(e.Delta) * 3));
+            // The rows move under a still pointer, so the hovered row is found again as in
+            // OnMouseMove.
+            _hover = e.Y < RowH ? -1 : _scroll + (e.Y - RowH) / RowH;
+            if (_hover >= Rows.Count) _hover = -1;
             Invalidate(); base.OnMouseWheel(e);
         }
 

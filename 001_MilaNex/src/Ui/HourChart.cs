@@ -27,6 +27,8 @@ namespace MilaNex.Ui
             Theme.Changed += Invalidate;
         }
 
+        protected override void Dispose(bool disposing) { Theme.Changed -= Invalidate; base.Dispose(disposing); }
+
         /// <summary>
         /// Replaces all previous data rather than merging it; a null list clears every hour, and
         /// the chart keeps only its title.

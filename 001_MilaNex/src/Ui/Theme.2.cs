@@ -150,9 +150,11 @@ namespace MilaNex.Ui
             try
             {
                 // A missing resource gives null rather than an exception, as does a stream that
-                // will not decode.
+                // will not decode. A bitmap read from a stream needs that stream while it lives, so
+                // the one returned is a copy.
                 using (Stream s = typeof(Theme).Assembly.GetManifestResourceStream(dark ? "img.logo-dark.png" : "img.logo-light.png"))
-                    return s == null ? null : new Bitmap(s);
+                using (Bitmap b = s == null ? null : new Bitmap(s))
+                    return b == null ? null : new Bitmap(b);
             }
             catch { return null; }
         }
