@@ -68,24 +68,24 @@ namespace MilaNex.Cli
                 // the partial result is still printed and saved.
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; cts.Cancel(); };
 
-                var rr = new ShareTest().Run(o, "cli", Arg(a, "--profile", ""), cts.Token);
+                var r = new ShareTest().Run(o, "cli", Arg(a, "--profile", ""), cts.Token);
 
                 Console.WriteLine();
                 foreach (var m in Metrics.All)
                 {
                     // A metric missing from this run comes back null and is left out rather than
                     // printed as zero.
-                    var v = rr[m.Key];
+                    var v = r[m.Key];
                     if (v != null)
                         Console.WriteLine("  {0,-28} {1,12} {2}", m.En, m.Format(v), Metrics.Unit(m, true));
                 }
 
                 foreach (var k in new[] { "adapter", "adapter_type", "link_mbps", "wifi_signal", "smb_dialect", "smb_signed", "smb_encrypted" })
-                    if (rr.Ctx(k).Length > 0) Console.WriteLine("  {0,-28} {1}", k, rr.Ctx(k));
-                Console.WriteLine("  status: " + rr.Status + (rr.Error.Length > 0 ? " - " + rr.Error : ""));
+                    if (r.Ctx(k).Length > 0) Console.WriteLine("  {0,-28} {1}", k, r.Ctx(k));
+                Console.WriteLine("  status: " + r.Status + (r.Error.Length > 0 ? " - " + r.Error : ""));
 
-                if (!Has(a, "--no-save")) ResultStore.Append(rr);
-                return rr.Status == "ok" ? 0 : rr.Status == "partial" ? 4 : 1;
+                if (!Has(a, "--no-save")) ResultStore.Append(r);
+                return r.Status == "ok" ? 0 : r.Status == "partial" ? 4 : 1;
             }
         }
 

@@ -75,7 +75,7 @@ namespace MilaNex.Core
                     // Unbuffered writes cannot end mid-sector, so the write covers the size
                     // rounded up to 4096; for example 100001 bytes are written as 102400 and then
                     // cut back.
-                    long total = OptionsRound(size);
+                    long total = RoundToSector(size);
                     var r = Run(h, slots, total, true, progress, ct);
                     bool rounded = total != size;
                     // Cuts the padding written past the requested size, so the file on the share
@@ -105,7 +105,7 @@ namespace MilaNex.Core
                 {
                     if (h.IsInvalid) throw Native.Error("open", path);
                     // Rounded up like the write side, so the two speeds cover the same bytes.
-                    var r = Run(h, slots, OptionsRound(size), false, progress, ct);
+                    var r = Run(h, slots, RoundToSector(size), false, progress, ct);
                     // The last sector-rounded read can return fewer bytes than were asked for; the
                     // count is capped at the real file length either way.
                     r.Bytes = Math.Min(r.Bytes, size);
@@ -118,7 +118,7 @@ namespace MilaNex.Core
         /// <summary>
         /// Rounds up to a whole sector: 0 stays 0, 1 becomes 4096 and 4096 stays 4096.
         /// </summary>
-        static long OptionsRound(long n) { return (n + Sector - 1) / Sector * Sector; }
+        static long RoundToSector(long n) { return (n + Sector - 1) / Sector * Sector; }
 
         /// <summary>
         /// Shared queue-depth pipeline for both directions. Every slot is kept in flight; the moment
@@ -273,7 +273,7 @@ namespace MilaNex.Core
         /// </summary>
         public static void WriteSmall(string path, IntPtr data, long size)
         {
-            long rounded = OptionsRound(size);
+            long rounded = RoundToSector(size);
             using (SafeFileHandle h = Native.CreateFile(path, Native.GENERIC_WRITE, 0, IntPtr.Zero, Native.CREATE_ALWAYS,
                 Native.FILE_FLAG_NO_BUFFERING, IntPtr.Zero))
             {
@@ -404,7 +404,7 @@ namespace MilaNex.Core
         {
             // Substring(2) drops the first two characters of the document name before prefixing
             // "~$"; the name must be at least two characters long or this throws.
-            string lock_ = Path.Combine(Path.GetDirectoryName(path), "~$" + Path.GetFileName(path).Substring(2));
+            string lockPath = Path.Combine(Path.GetDirectoryName(path), "~$" + Path.GetFileName(path).Substring(2));
             IntPtr buf = Native.AllocAligned(1024 * 1024);
             try
             {
@@ -416,10 +416,10 @@ namespace MilaNex.Core
                     int n;
                     // Reads in 1 MB pieces until a short read, an error or end of file.
                     while (Native.ReadFile(h, buf, 1024 * 1024, out n, IntPtr.Zero) && n > 0 && n >= 1024 * 1024) { }
-                    using (SafeFileHandle l = Native.CreateFile(lock_, Native.GENERIC_WRITE | Native.DELETE, Native.FILE_SHARE_READ | Native.FILE_SHARE_DELETE, IntPtr.Zero, Native.CREATE_ALWAYS,
+                    using (SafeFileHandle l = Native.CreateFile(lockPath, Native.GENERIC_WRITE | Native.DELETE, Native.FILE_SHARE_READ | Native.FILE_SHARE_DELETE, IntPtr.Zero, Native.CREATE_ALWAYS,
                         Native.FILE_ATTRIBUTE_HIDDEN | Native.FILE_FLAG_DELETE_ON_CLOSE, IntPtr.Zero))
                     {
-                        if (l.IsInvalid) throw Native.Error("create", lock_);
+                        if (l.IsInvalid) throw Native.Error("create", lockPath);
                         // Fixed 165-byte lock record: byte 0 holds the name length and bytes 1 to
                         // 54 hold the ASCII user name, cut to 54 characters.
                         var owner = new byte[165];
@@ -430,7 +430,7 @@ namespace MilaNex.Core
                         try
                         {
                             Marshal.Copy(owner, 0, p, owner.Length);
-                            int w; if (!Native.WriteFile(l, p, owner.Length, out w, IntPtr.Zero)) throw Native.Error("write", lock_);
+                            int w; if (!Native.WriteFile(l, p, owner.Length, out w, IntPtr.Zero)) throw Native.Error("write", lockPath);
                         }
                         finally { Marshal.FreeHGlobal(p); }
                     }
@@ -446,7 +446,7 @@ namespace MilaNex.Core
         {
             // The aligned buffer is sized to the rounded length because WriteSmall writes whole
             // sectors past the data's end.
-            IntPtr buf = Native.AllocAligned((int)OptionsRound(data.Length));
+            IntPtr buf = Native.AllocAligned((int)RoundToSector(data.Length));
             try
             {
                 Marshal.Copy(data, 0, buf, data.Length);

@@ -165,11 +165,11 @@ namespace MilaNex.Core {
             } catch (Exception e) { Log.D("net", "adapter info: " + e.Message); }
         }
         static void WiFi(string adapterName, RunResult r) {
-            string out_ = RunHidden("netsh.exe", "wlan show interfaces", 5000);
-            if (string.IsNullOrEmpty(out_)) return;
+            string output = RunHidden("netsh.exe", "wlan show interfaces", 5000);
+            if (string.IsNullOrEmpty(output)) return;
             bool ours = false;
             string nameKey = null;
-            foreach (var raw in out_.Split('\n')) {
+            foreach (var raw in output.Split('\n')) {
                 var line = raw.Trim();
                 int colon = line.IndexOf(':');
                 if (colon < 0) continue;

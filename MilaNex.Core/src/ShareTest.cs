@@ -75,7 +75,7 @@ namespace MilaNex.Core
             // The run is stored in _run before any Report call, so Done events can attach its
             // values.
             var r = _run = new RunResult { Trigger = trigger, Profile = profile ?? "", Options = o.Clone() };
-            var max = Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             string work = null;
             Log.I("run", "run " + r.RunId + " (" + trigger + (string.IsNullOrEmpty(profile) ? "" : ", profile " + profile) + ") on " + o.Target);
             Log.I("run", "options: " + o.Describe());
@@ -215,13 +215,13 @@ namespace MilaNex.Core
                 // ---------- small files ----------
                 if (o.SmallCount > 0 && o.SmallKB > 0)
                 {
-                    string dir2 = Path.Combine(work, "small");
-                    Directory.CreateDirectory(dir2);
+                    string smallDir = Path.Combine(work, "small");
+                    Directory.CreateDirectory(smallDir);
                     long fileSize = o.SmallKB * 1024L;
                     // The write buffer is rounded to a 4 KB multiple. The read buffer below is
                     // derived from it.
                     int buf = (int)TestOptions.Round4K(fileSize);
-                    Func<int, string> pathOf = i => Path.Combine(dir2, "f" + i.ToString("D5", Inv) + ".dat");
+                    Func<int, string> pathOf = i => Path.Combine(smallDir, "f" + i.ToString("D5", Inv) + ".dat");
                     int written = 0;
                     Step(r, "small_write", () =>
                     {
@@ -241,7 +241,7 @@ namespace MilaNex.Core
                     {
                         Step(r, "small_list", () =>
                         {
-                            var l = FileBench.List(dir2);
+                            var l = FileBench.List(smallDir);
                             r["small_list_ms"] = l.Item2;
                             Log.I("small", string.Format(Inv, "listed {0} entries in {1:0} ms", l.Item1, l.Item2));
                         });
@@ -348,7 +348,7 @@ namespace MilaNex.Core
                 r.Error = string.Join("; ", r.Notes.Where(n => n.StartsWith("failed:")).Select(n => n.Substring(8)));
             // The duration includes cleanup, because the stopwatch stops only after the finally
             // block.
-            r.DurationSec = max.Elapsed.TotalSeconds;
+            r.DurationSec = clock.Elapsed.TotalSeconds;
             Log.I("run", string.Format(Inv, "run {0} {1} in {2:0.0} s", r.RunId, r.Status, r.DurationSec));
             return r;
         }
