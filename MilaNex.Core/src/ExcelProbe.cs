@@ -29,12 +29,11 @@ namespace MilaNex.Core
             // the timeout.
             var t = new Thread(() =>
             {
-                dynamic app = null;
+                dynamic xl = null;
                 try
                 {
                     var w = Stopwatch.StartNew();
-                    app = Activator.CreateInstance(Com.TypeFromProgID("Excel.Application"));
-                    dynamic xl = app;
+                    xl = Activator.CreateInstance(Com.TypeFromProgID("Excel.Application"));
                     res.StartMs = w.Elapsed.TotalMilliseconds;
                     try
                     {
@@ -76,7 +75,7 @@ namespace MilaNex.Core
                 {
                     // Release on the STA thread that created the object; the process may not exit
                     // while a reference is still held.
-                    if (app != null) try { Marshal.FinalReleaseComObject(app); } catch { }
+                    if (xl != null) try { Marshal.FinalReleaseComObject(xl); } catch { }
                 }
             })
             { IsBackground = true, Name = "excel" };

@@ -110,18 +110,18 @@ internal static class Gfx
     }
 
     /// <summary>Anti-aliased fill and border of a rounded rectangle.</summary>
-    public static void Fill(System.Drawing.Graphics g, RectangleF r, float radius, System.Drawing.Color fill, System.Drawing.Color border, float borderWidth = 1f)
+    public static void Fill(Graphics g, RectangleF r, float radius, Color fill, Color border, float borderWidth = 1f)
     {
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         using var gp = Round(r, radius);
         // Fully transparent colours are skipped, so passing Color.Empty or Transparent draws no
         // fill or no border.
-        if (fill.A > 0) { using var b = new System.Drawing.SolidBrush(fill); g.FillPath(b, gp); }
-        if (border.A > 0 && borderWidth > 0) { using var p = new System.Drawing.Pen(border, borderWidth); g.DrawPath(p, gp); }
+        if (fill.A > 0) { using var b = new SolidBrush(fill); g.FillPath(b, gp); }
+        if (border.A > 0 && borderWidth > 0) { using var p = new Pen(border, borderWidth); g.DrawPath(p, gp); }
     }
 
     /// <summary>The first opaque background colour among the control's parents.</summary>
-    public static System.Drawing.Color ParentBack(Control c)
+    public static Color ParentBack(Control c)
     {
         // Only fully opaque parents count, because a translucent or transparent BackColor would
         // blend with what is behind it. With none found, Theme.Bg is used.
