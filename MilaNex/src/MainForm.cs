@@ -106,7 +106,7 @@ namespace MilaNex
         private static int S(int v) { return Theme.S(v); }
         public bool StartOnHistory { get; set; }
         // --measure: start a run as soon as the window is shown and close when
-        // it's done -- what the scheduled task runs (docs/scheduling.md)
+        // it's done
         public bool MeasureNow { get; set; }
 
         public MainForm()
@@ -447,10 +447,9 @@ namespace MilaNex
             _tiles.HandleCreated += (s, e) => Theme.Scrollbars(_tiles);
             foreach (var m in Metrics.All.Where(x => x.Headline))
             {
-                var captured = m;
                 var tile = new MetricTile(m);
                 // A tile click opens the history view on that tile's metric.
-                tile.Click += (s, e) => { _metric = captured; ShowView(history: true); };
+                tile.Click += (s, e) => { _metric = m; ShowView(history: true); };
                 _tileByKey[m.Key] = tile;
                 _tiles.Controls.Add(tile);
             }
@@ -546,8 +545,8 @@ namespace MilaNex
             // Headline metrics plus a few latency and delete metrics can be charted.
             foreach (var m in Metrics.All.Where(x => x.Headline || x.Key == "ping_jitter_ms" || x.Key == "tcp_ms" || x.Key == "small_delete_fps"))
             {
-                var chip = new Chip("", null) { Tag2 = m, Height = S(28) };
-                chip.Click += (s, e) => { _metric = (MetricDef)((Chip)s).Tag2; RenderHistory(); };
+                var chip = new Chip("", null) { Tag = m, Height = S(28) };
+                chip.Click += (s, e) => { _metric = (MetricDef)((Chip)s).Tag; RenderHistory(); };
                 _metricChips.Add(chip); _metricRow.Controls.Add(chip);
             }
 
@@ -708,7 +707,7 @@ namespace MilaNex
             for (int i = 0; i < _periodChips.Length; i++) _periodChips[i].Text = Strings.Get(keys[i]);
             foreach (var c in _metricChips)
             {
-                var m = (MetricDef)c.Tag2;
+                var m = (MetricDef)c.Tag;
                 c.Text = m.Name(en) + " · " + Metrics.Unit(m, en);
                 Tips.Set(c, m.Name(en), m.Tip(en));
             }
@@ -787,10 +786,10 @@ namespace MilaNex
             {
                 var chip = new Chip(p.Name, p.Schedule == ScheduleMode.None ? "server" : "clock")
                 {
-                    Tag2 = p, Height = S(30), On = ReferenceEquals(p, _active),
+                    Tag = p, Height = S(30), On = ReferenceEquals(p, _active),
                 };
-                chip.Click += (s, e) => SelectProfile((TestProfile)((Chip)s).Tag2);
-                chip.DoubleClick += (s, e) => { SelectProfile((TestProfile)((Chip)s).Tag2); StartRun(); };
+                chip.Click += (s, e) => SelectProfile((TestProfile)((Chip)s).Tag);
+                chip.DoubleClick += (s, e) => { SelectProfile((TestProfile)((Chip)s).Tag); StartRun(); };
                 // right-click offers update, rename and delete
                 chip.MouseUp += (s, e) => { if (e.Button == MouseButtons.Right) ProfileMenu((Chip)s); };
                 Tips.Set(chip, p.Name + "  ·  " + (p.Options.Target.Length > 0 ? p.Options.Target : "–"),
@@ -825,7 +824,7 @@ namespace MilaNex
             ScheduleChips(p.Schedule);
             _applying = false;
             // Chips are matched by reference, not by name.
-            foreach (var c in _profileRow.Controls.OfType<Chip>()) c.On = ReferenceEquals(c.Tag2, p);
+            foreach (var c in _profileRow.Controls.OfType<Chip>()) c.On = ReferenceEquals(c.Tag, p);
             MarkModified();
             UpdateWrites();
             UpdateScheduleInfo();
@@ -950,13 +949,13 @@ namespace MilaNex
             ProfileStore.Save(_profiles);
 
             // every saved profile is handed to the task scheduler
-            string evidence = null;
+            string scheduleText = null;
             try
             {
                 // Registered whatever the mode, so that a switch to None also reaches the
                 // scheduler.
                 Scheduler.Register(_active, Application.ExecutablePath);
-                evidence = _schedule == ScheduleMode.EveryHours ? Strings.F("every_h", _active.EveryHours)
+                scheduleText = _schedule == ScheduleMode.EveryHours ? Strings.F("every_h", _active.EveryHours)
                          : _schedule == ScheduleMode.Daily      ? Strings.F("daily_at", _active.DailyAt)
                          : null;
             }
@@ -965,7 +964,7 @@ namespace MilaNex
             RebuildProfileChips();
             UpdateScheduleInfo();
             if (announce) Say("ok", "check-circle", Strings.F("profile_saved", _active.Name)
-                + (evidence != null ? " " + Strings.F("sched_saved", evidence) : ""), 6);
+                + (scheduleText != null ? " " + Strings.F("sched_saved", scheduleText) : ""), 6);
             return true;
         }
 
@@ -1022,13 +1021,13 @@ namespace MilaNex
 
         private void ProfileMenu(Chip chip)
         {
-            var p = (TestProfile)chip.Tag2;
+            var p = (TestProfile)chip.Tag;
             // Built on each right-click, so the last one, closed by now, is released with its
             // item images.
             if (_profileMenu != null) { foreach (ToolStripItem i in _profileMenu.Items) i.Image?.Dispose(); _profileMenu.Dispose(); }
             var menu = _profileMenu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), Font = Theme.Font, ShowImageMargin = true };
             menu.Items.Add(Strings.Get("menu_update"), Icons.Bitmap("save", S(16), Theme.Text),
-                (s, e) => { _active = p; SaveActiveProfile(true); foreach (var c in _profileRow.Controls.OfType<Chip>()) c.On = ReferenceEquals(c.Tag2, p); MarkModified(); });
+                (s, e) => { _active = p; SaveActiveProfile(true); foreach (var c in _profileRow.Controls.OfType<Chip>()) c.On = ReferenceEquals(c.Tag, p); MarkModified(); });
             menu.Items.Add(Strings.Get("menu_rename"), Icons.Bitmap("edit", S(16), Theme.Text),
                 (s, e) => RenameProfile(p));
             menu.Items.Add(new ToolStripSeparator());
@@ -1406,7 +1405,7 @@ namespace MilaNex
             bool en = Strings.English;
             // Chips are synced with state here, since state changes from tiles and table rows too.
             for (int i = 0; i < _periodChips.Length; i++) _periodChips[i].On = PeriodDays[i] == _period;
-            foreach (var c in _metricChips) c.On = ReferenceEquals(c.Tag2, _metric);
+            foreach (var c in _metricChips) c.On = ReferenceEquals(c.Tag, _metric);
 
             var rs = Filtered();
             _historyCard.Meta.Text = Strings.F("runs_n", rs.Count);
@@ -1551,7 +1550,7 @@ namespace MilaNex
                 // run and clear _busy. A plain Sleep would block the UI thread, and Finished could
                 // never run. The wait gives up after 8000 ms, so closing goes ahead even if the
                 // worker has not stopped.
-                while (_busy && wait.ElapsedMilliseconds < 8000) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                while (_busy && wait.ElapsedMilliseconds < 8000) { Application.DoEvents(); Thread.Sleep(50); }
             }
             // Settings are saved even when a run was interrupted.
             _cfg.Save();

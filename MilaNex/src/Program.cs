@@ -70,8 +70,8 @@ internal static class Program
 
         // The lock is held until Scheduled returns, which covers both the run and the Append, so a
         // manual run cannot start between measuring and saving.
-        using var _ = ShareTest.TryLock();
-        if (_ == null)
+        using var measurementLock = ShareTest.TryLock();
+        if (measurementLock == null)
         {
             Log.W("schedule", "another measurement is running; this scheduled run is skipped");
             return 3;   // non-zero so the Task Scheduler history shows that this run did not happen

@@ -233,7 +233,7 @@ namespace MilaNex.Tests
                 Assert.Equal(4, runs.Rows.Count);
                 Assert.Equal("Runs: 4", w.Get<Card>("_historyCard").Meta.Text);
 
-                var ping = w.Get<System.Collections.Generic.List<Chip>>("_metricChips").First(c => ((MetricDef)c.Tag2).Key == "ping_avg_ms");
+                var ping = w.Get<System.Collections.Generic.List<Chip>>("_metricChips").First(c => ((MetricDef)c.Tag).Key == "ping_avg_ms");
                 Window.Click(ping);
                 Assert.Equal("ping_avg_ms", w.Get<MetricDef>("_metric").Key);
 

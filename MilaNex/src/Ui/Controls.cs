@@ -78,12 +78,11 @@ internal class IconButton : Control {
 
 /// <summary>
 /// A pill with an optional icon, for choices (profiles, presets, views, periods, metrics). On marks
-/// the chosen one, Modified adds a dot for unsaved settings, Tag2 holds what it stands for.
+/// the chosen one, Modified adds a dot for unsaved settings, Tag holds what it stands for.
 /// </summary>
 internal class Chip : Control {
 	readonly string _icon;
 	bool _on, _modified, _hover, _left;
-	public object Tag2;
 
 	public Chip(string text, string icon) {
 		SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);

@@ -352,11 +352,11 @@ internal class TimeChart : Control {
 
 		// gaps[i - 1] is the time in seconds between point i - 1 and point i.
 		List<double> gaps = _pts.Zip(_pts.Skip(1), (a, b) => (b.Item1 - a.Item1).TotalSeconds).ToList();
-		double normiert = gaps.Count > 0 ? Stats.Median(gaps) : 0;
+		double medianGap = gaps.Count > 0 ? Stats.Median(gaps) : 0;
 		using (Pen line = new Pen(Theme.Accent, 2) { LineJoin = LineJoin.Round }) for (int i = 1; i < _pts.Count; i++) {
 			// A gap longer than three times the median gap plus 60 s breaks the line. For example,
 			// a median of 3600 s breaks above 10860 s, so pauses in measuring are not bridged.
-			if (normiert <= 0 || gaps[i - 1] <= normiert * 3 + 60) g.DrawLine(line, X(_pts[i - 1].Item1), Y(_pts[i - 1].Item2), X(_pts[i].Item1), Y(_pts[i].Item2));
+			if (medianGap <= 0 || gaps[i - 1] <= medianGap * 3 + 60) g.DrawLine(line, X(_pts[i - 1].Item1), Y(_pts[i - 1].Item2), X(_pts[i].Item1), Y(_pts[i].Item2));
 		}
 		// Smaller dots keep dense histories above 150 points readable.
 		float rad = _pts.Count > 150 ? 1.5f : 3;
